@@ -28,7 +28,7 @@ namespace UnityEngine.AddressableAssets
 
     public class AssetReference
     {
-        public object RuntimeKey { get; set; }
+        public object RuntimeKey { get; }
         public bool RuntimeKeyIsValid() => RuntimeKey is string key && key.Length > 0;
     }
 }

@@ -10,8 +10,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Tex2D, Cube }
-    public enum ShaderPropertyType { Color, Float, Texture }
+    public enum TextureDimension { Tex2D }
+    public enum ShaderPropertyType { Color, Texture }
 }
 
 namespace UnityEngine
@@ -82,7 +82,7 @@ namespace UnityEngine
         }
     }
 
-    public enum GradientMode { Blend, Fixed }
+    public enum GradientMode { Blend }
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color color, float time) { this.color = color; this.time = time; } }
     public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
 
@@ -289,8 +289,8 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Point }
     public enum RenderTextureFormat { ARGB32 }
     public enum RenderTextureReadWrite { sRGB }
 

@@ -144,8 +144,9 @@ namespace LifeweaverSeeker
             // Blitting through a render texture lets non-readable textures be read too. The sRGB
             // read/write keeps the colour values as they are stored.
             var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-            Graphics.Blit(t, rt);
+            // Blit makes its target active, so the previous target is taken before it.
             var prev = RenderTexture.active;
+            Graphics.Blit(t, rt);
             RenderTexture.active = rt;
             var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
             tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
@@ -236,13 +237,16 @@ namespace LifeweaverSeeker
             }
             if (r is TrailRenderer tr)
             {
-                var g = Shift(tr.colorGradient);
-                if (!ReferenceEquals(g, tr.colorGradient)) { tr.colorGradient = g; changed = true; }
+                // The getter returns a new copy each time, so the one that was shifted is compared.
+                var old = tr.colorGradient;
+                var g = Shift(old);
+                if (!ReferenceEquals(g, old)) { tr.colorGradient = g; changed = true; }
             }
             if (r is LineRenderer lr)
             {
-                var g = Shift(lr.colorGradient);
-                if (!ReferenceEquals(g, lr.colorGradient)) { lr.colorGradient = g; changed = true; }
+                var old = lr.colorGradient;
+                var g = Shift(old);
+                if (!ReferenceEquals(g, old)) { lr.colorGradient = g; changed = true; }
             }
             return changed;
         }

@@ -155,7 +155,7 @@ namespace LifeweaverSeeker
         private static bool Coloured(Gradient g) => g != null && g.colorKeys.Any(k => Pink.IsColoured(k.color));
         private static bool Coloured(ParticleSystem.MinMaxGradient g)
             => Pink.IsColoured(g.color) || Pink.IsColoured(g.colorMin) || Pink.IsColoured(g.colorMax)
-            || Coloured(g.gradient) || Coloured(g.gradientMax);
+            || Coloured(g.gradient) || Coloured(g.gradientMin) || Coloured(g.gradientMax);
 
         private static BodyIndex seekerIndex = BodyIndex.None;
         private static readonly HashSet<GameObject> trackedProjectiles = new HashSet<GameObject>();

@@ -95,6 +95,7 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys => (GradientColorKey[])colors.Clone();
         public GradientAlphaKey[] alphaKeys => (GradientAlphaKey[])alphas.Clone();
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { colors = (GradientColorKey[])colorKeys.Clone(); alphas = (GradientAlphaKey[])alphaKeys.Clone(); }
+        internal Gradient Clone() { var c = new Gradient { mode = mode }; c.SetKeys(colors, alphas); return c; }
     }
 
     public class Object
@@ -206,8 +207,9 @@ namespace UnityEngine
     }
 
     public class ParticleSystemRenderer : Renderer { public Material trailMaterial; }
-    public class TrailRenderer : Renderer { public Gradient colorGradient; }
-    public class LineRenderer : Renderer { public Gradient colorGradient; }
+    // The gradient is handed out and taken in as a copy.
+    public class TrailRenderer : Renderer { private Gradient g; public Gradient colorGradient { get => g?.Clone(); set => g = value?.Clone(); } }
+    public class LineRenderer : Renderer { private Gradient g; public Gradient colorGradient { get => g?.Clone(); set => g = value?.Clone(); } }
 
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
 
@@ -337,9 +339,10 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Samples the source at the target's size, nearest pixel.</summary>
+        /// <summary>Makes the target active and samples the source at its size, nearest pixel.</summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
+            RenderTexture.active = dest;
             for (var y = 0; y < dest.height; y++)
                 for (var x = 0; x < dest.width; x++)
                     dest.pixels[y * dest.width + x] = source.pixels[y * source.height / dest.height * source.width + x * source.width / dest.width];

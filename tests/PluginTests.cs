@@ -41,6 +41,13 @@ public class PluginTests
         Assert.All(pink.Values, p => Assert.NotEqual(EffectIndex.Invalid, EffectCatalog.FindEffectIndexFromPrefab(p)));
         Assert.All(pink.Values, p => Assert.True(IsPink(Host.Colour(p))));
         Assert.Equal(Host.Teal, Host.Colour(Host.Blast));
+
+        var teal = new Gradient();
+        teal.SetKeys(new[] { new GradientColorKey(Host.Teal, 0) }, new GradientAlphaKey[0]);
+        var effect = new GameObject("MinGradientEffect");
+        var main = effect.AddComponent<ParticleSystem>().main;
+        main.startColor = new ParticleSystem.MinMaxGradient(teal, new Gradient());
+        Assert.True(Traverse.Create(typeof(PinkEffects)).Method("HasColour", effect).GetValue<bool>());
     }
 
     [Fact]
@@ -123,6 +130,9 @@ public class PluginTests
         var grey = new Gradient();
         grey.SetKeys(new[] { new GradientColorKey(new Color(0.5f, 0.5f, 0.5f), 0) }, new[] { new GradientAlphaKey(1, 0) });
         Assert.Same(grey, Pink.Shift(grey));
+        var trail = new GameObject("trail").AddComponent<TrailRenderer>();
+        trail.colorGradient = grey;
+        Assert.False(Pink.Renderer(trail));
 
         var teal = new Gradient();
         teal.SetKeys(new[] { new GradientColorKey(Host.Teal, 0) }, new[] { new GradientAlphaKey(1, 0) });
@@ -139,14 +149,17 @@ public class PluginTests
         var few = Texture(200, 100, 100);
         Assert.Same(few, Pink.Texture(few));
         var enough = Texture(200, 100, 101);
+        var target = RenderTexture.GetTemporary(8, 8, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+        RenderTexture.active = target;
         Assert.NotSame(enough, Pink.Texture(enough));
+        Assert.Same(target, RenderTexture.active);
+        RenderTexture.active = null;
 
         var wide = Pink.Texture(Texture(2048, 4, 2048 * 4));
         Assert.Equal((1024, 4), (wide.width, wide.height));
         Assert.True(IsPink(((Texture2D)wide).GetPixels32()[0]));
 
-        Texture rt = RenderTexture.GetTemporary(8, 8, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-        Assert.Same(rt, Pink.Texture(rt));
+        Assert.Same(target, Pink.Texture(target));
     }
 
     [Fact]

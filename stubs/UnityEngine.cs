@@ -226,7 +226,7 @@ namespace UnityEngine
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
         }
 
-        // The modules are structs that read and write through to their system.
+        // The modules are structs that read and write through to their system. Nothing here turns the optional ones on.
         public struct MainModule
         {
             internal ParticleSystem s;
@@ -236,26 +236,25 @@ namespace UnityEngine
         public struct ColorOverLifetimeModule
         {
             internal ParticleSystem s;
-            public bool enabled { get => s.lifetimeOn; set => s.lifetimeOn = value; }
+            public bool enabled => false;
             public MinMaxGradient color { get => s.lifetimeColor; set => s.lifetimeColor = value; }
         }
 
         public struct ColorBySpeedModule
         {
             internal ParticleSystem s;
-            public bool enabled { get => s.speedOn; set => s.speedOn = value; }
+            public bool enabled => false;
             public MinMaxGradient color { get => s.speedColor; set => s.speedColor = value; }
         }
 
         public struct TrailModule
         {
             internal ParticleSystem s;
-            public bool enabled { get => s.trailsOn; set => s.trailsOn = value; }
+            public bool enabled => false;
             public MinMaxGradient colorOverLifetime { get => s.trailLifetimeColor; set => s.trailLifetimeColor = value; }
             public MinMaxGradient colorOverTrail { get => s.trailColor; set => s.trailColor = value; }
         }
 
-        private bool lifetimeOn, speedOn, trailsOn;
         private MinMaxGradient startColor, lifetimeColor, speedColor, trailLifetimeColor, trailColor;
         public MainModule main => new MainModule { s = this };
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { s = this };

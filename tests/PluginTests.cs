@@ -31,6 +31,13 @@ public class PluginTests
         return t;
     }
 
+    private static Gradient Gradient(Color colour)
+    {
+        var g = new Gradient();
+        g.SetKeys(new[] { new GradientColorKey(colour, 0) }, new[] { new GradientAlphaKey(1, 0) });
+        return g;
+    }
+
     // The jobs
 
     [Fact]
@@ -42,11 +49,9 @@ public class PluginTests
         Assert.All(pink.Values, p => Assert.True(IsPink(Host.Colour(p))));
         Assert.Equal(Host.Teal, Host.Colour(Host.Blast));
 
-        var teal = new Gradient();
-        teal.SetKeys(new[] { new GradientColorKey(Host.Teal, 0) }, new GradientAlphaKey[0]);
         var effect = new GameObject("MinGradientEffect");
         var main = effect.AddComponent<ParticleSystem>().main;
-        main.startColor = new ParticleSystem.MinMaxGradient(teal, new Gradient());
+        main.startColor = new ParticleSystem.MinMaxGradient(Gradient(Host.Teal), new Gradient());
         Assert.True(Traverse.Create(typeof(PinkEffects)).Method("HasColour", effect).GetValue<bool>());
     }
 
@@ -127,15 +132,13 @@ public class PluginTests
     [Fact]
     public void Shift_GradientCopiedOnlyWhenChanged_RandomColorModeKept()
     {
-        var grey = new Gradient();
-        grey.SetKeys(new[] { new GradientColorKey(new Color(0.5f, 0.5f, 0.5f), 0) }, new[] { new GradientAlphaKey(1, 0) });
+        var grey = Gradient(new Color(0.5f, 0.5f, 0.5f));
         Assert.Same(grey, Pink.Shift(grey));
         var trail = new GameObject("trail").AddComponent<TrailRenderer>();
         trail.colorGradient = grey;
         Assert.False(Pink.Renderer(trail));
 
-        var teal = new Gradient();
-        teal.SetKeys(new[] { new GradientColorKey(Host.Teal, 0) }, new[] { new GradientAlphaKey(1, 0) });
+        var teal = Gradient(Host.Teal);
         var random = new ParticleSystem.MinMaxGradient(teal) { mode = ParticleSystemGradientMode.RandomColor };
         var shifted = Pink.Shift(random);
         Assert.Equal(ParticleSystemGradientMode.RandomColor, shifted.mode);

@@ -202,17 +202,17 @@ namespace LifeweaverSeeker
 
         public static bool All(GameObject root)
         {
-            var n = false;
+            var changed = false;
             // Inactive children are included so that parts enabled later are recoloured too.
-            foreach (var r in root.GetComponentsInChildren<Renderer>(true)) n |= Renderer(r);
-            foreach (var ps in root.GetComponentsInChildren<ParticleSystem>(true)) n |= Particles(ps);
+            foreach (var r in root.GetComponentsInChildren<Renderer>(true)) changed |= Renderer(r);
+            foreach (var ps in root.GetComponentsInChildren<ParticleSystem>(true)) changed |= Particles(ps);
             foreach (var l in root.GetComponentsInChildren<Light>(true))
             {
                 if (!IsColoured(l.color)) continue;
                 l.color = Shift(l.color);
-                n = true;
+                changed = true;
             }
-            return n;
+            return changed;
         }
 
         public static bool Renderer(Renderer r)

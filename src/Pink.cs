@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -78,7 +79,7 @@ namespace LifeweaverSeeker
             }
         }
 
-        private static readonly System.Collections.Generic.Dictionary<Texture, Texture> textures = new System.Collections.Generic.Dictionary<Texture, Texture>();
+        private static readonly Dictionary<Texture, Texture> textures = new Dictionary<Texture, Texture>();
 
         public static Texture Texture(Texture t)
         {
@@ -160,7 +161,7 @@ namespace LifeweaverSeeker
             return px;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<Material, Material> materials = new System.Collections.Generic.Dictionary<Material, Material>();
+        private static readonly Dictionary<Material, Material> materials = new Dictionary<Material, Material>();
 
         /// <summary>Copy of the material with every coloured texture and
         /// colour shifted, or the material itself when nothing changes.

@@ -65,7 +65,7 @@ namespace LifeweaverSeeker
             PatchProjectileSpawn(harmony);
             // Catalog indices exist only after the catalogs have loaded, so index lookup is
             // deferred until then.
-            RoR2.RoR2Application.onLoad += ResolveIndices;
+            RoR2Application.onLoad += ResolveIndices;
 
             LifeweaverSeekerPlugin.Log.LogInfo("Pink effects: " + n + " effects, " + ghosts.Count + " projectile ghosts (" + sw.ElapsedMilliseconds + " ms)");
             return ghosts.ToArray();
@@ -266,7 +266,7 @@ namespace LifeweaverSeeker
                 var body = owner.GetComponent<CharacterBody>() ?? owner.GetComponentInParent<CharacterBody>();
                 if (!body)
                 {
-                    var cm = owner.GetComponentInParent<RoR2.CharacterModel>();
+                    var cm = owner.GetComponentInParent<CharacterModel>();
                     if (cm) body = cm.body;
                 }
                 if (body) return LifeweaverController.IsLifeweaver(body);

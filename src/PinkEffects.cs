@@ -238,17 +238,15 @@ namespace LifeweaverSeeker
             [HarmonyPatch(typeof(EffectManager), nameof(EffectManager.SpawnEffect), new[] { typeof(GameObject), typeof(EffectData), typeof(bool) }), HarmonyPrefix]
             static void ByPrefab(ref GameObject effectPrefab, EffectData effectData)
             {
-                GameObject pink;
                 // This is a prefix that rewrites the ref argument, so the original method spawns
                 // the pink prefab instead.
-                if (effectPrefab && pinkByPrefab.TryGetValue(effectPrefab, out pink) && OwnedByLifeweaver(effectData)) effectPrefab = pink;
+                if (effectPrefab && pinkByPrefab.TryGetValue(effectPrefab, out var pink) && OwnedByLifeweaver(effectData)) effectPrefab = pink;
             }
 
             [HarmonyPatch(typeof(EffectManager), nameof(EffectManager.SpawnEffect), new[] { typeof(EffectIndex), typeof(EffectData), typeof(bool) }), HarmonyPrefix]
             static void ByIndex(ref EffectIndex effectIndex, EffectData effectData)
             {
-                EffectIndex pink;
-                if (pinkByIndex.TryGetValue(effectIndex, out pink) && OwnedByLifeweaver(effectData)) effectIndex = pink;
+                if (pinkByIndex.TryGetValue(effectIndex, out var pink) && OwnedByLifeweaver(effectData)) effectIndex = pink;
             }
         }
 
